@@ -100,7 +100,8 @@ namespace GoogleContacts
             CancellationToken taskCancellationToken = default(CancellationToken))
         {
             return await Task.Run(() => {
-                return new AuthorizationCodeResponseUrl(redirectResponse);
+                // It takes the query alone, so the address up to '?' is dropped.
+                return new AuthorizationCodeResponseUrl(redirectResponse.Substring(redirectResponse.IndexOf('?') + 1));
             });
         }
     }

@@ -24,7 +24,7 @@ namespace GoogleContacts
     /// Signs in through OAuth2. Tokens live in SafeRegDataStore under the single key "user", so
     /// only one account is kept at a time.
     /// </summary>
-    public class GoogleServices : IGoogleServices
+    public partial class GoogleServices : IGoogleServices
     {
         // === Google API Settings
         private readonly string AppClientID;

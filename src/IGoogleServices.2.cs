@@ -1,4 +1,3 @@
-using GoogleContacts.People;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -9,12 +8,8 @@ namespace GoogleContacts
     /// Sign-in, sign-out and contact access. The callback shows the sign-in page and returns the
     /// redirect URL the browser reached.
     /// </summary>
-    public interface IGoogleServices
+    public partial interface IGoogleServices
     {
         Task LoginUserAsync(Func<Func<int, Uri>, string, string> displayUrlCallback, CancellationToken ct = default);
-        Task Logout(CancellationToken ct = default);
-        IGoogleContactsService Contacts { get; }
-        bool IsLoggedIn { get; }
-        Task<string> GetLoggedInUserEmail(CancellationToken ct = default);
     }
 }

@@ -17,7 +17,7 @@ namespace GoogleContacts
     /// callers may leave it out. Both login methods take the same two callbacks: one is given a
     /// Func from int to Uri and a string and returns a string, and the other takes no arguments.
     /// </summary>
-    public interface IGoogleServices
+    public partial interface IGoogleServices
     {
         /// <summary>
         /// Login to Google Contacts
