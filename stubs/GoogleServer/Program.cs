@@ -207,18 +207,18 @@ namespace GoogleServer
                 case "POST oauth2.googleapis.com/revoke":
                     return Revoke(query["token"] ?? form["token"]);
                 case "GET www.googleapis.com/oauth2/v2/userinfo":
-                    return Authorized(authorization, EmailScope, (grant, account) => new Response(200, new JsonObject
+                    return Authorized(authorization, EmailScope, 401, (grant, account) => new Response(200, new JsonObject
                     {
                         ["id"] = (100000 + grant.Account).ToString(),
                         ["email"] = (string)account["email"],
                         ["verified_email"] = true
                     }));
                 case "GET people.googleapis.com/v1/people/me/connections":
-                    return Authorized(authorization, ContactsScope, (grant, account) => List(account, "connections", query["pageToken"], FieldsOf(query["personFields"])));
+                    return Authorized(authorization, ContactsScope, 403, (grant, account) => List(account, "connections", query["pageToken"], FieldsOf(query["personFields"])));
                 case "GET people.googleapis.com/v1/contactGroups":
-                    return Authorized(authorization, ContactsScope, (grant, account) => List(account, "contactGroups", query["pageToken"], null));
+                    return Authorized(authorization, ContactsScope, 403, (grant, account) => List(account, "contactGroups", query["pageToken"], null));
                 case "GET people.googleapis.com/v1/otherContacts":
-                    return Authorized(authorization, OtherContactsScope, (grant, account) => List(account, "otherContacts", query["pageToken"], FieldsOf(query["readMask"])));
+                    return Authorized(authorization, OtherContactsScope, 403, (grant, account) => List(account, "otherContacts", query["pageToken"], FieldsOf(query["readMask"])));
                 default:
                     return ApiError(404, "NOT_FOUND", "Not found: " + request);
             }
@@ -324,13 +324,14 @@ namespace GoogleServer
             return new Response(200, new JsonObject());
         }
 
-        static Response Authorized(string authorization, string scope, Func<Grant, JsonObject, Response> answer)
+        /// <summary>Answers for a known, unexpired bearer token with the scope; else refusal (401 or 403).</summary>
+        static Response Authorized(string authorization, string scope, int refusal, Func<Grant, JsonObject, Response> answer)
         {
             string bearer = authorization?.StartsWith("Bearer ") == true ? authorization.Substring(7) : "";
             if (!_state.AccessTokens.TryGetValue(bearer, out Grant grant) || grant.Expires <= DateTimeOffset.UtcNow.ToUnixTimeSeconds())
                 return ApiError(401, "UNAUTHENTICATED", "Request had invalid authentication credentials.");
             if (!grant.Scope.Split(' ').Contains(scope))
-                return ApiError(403, "PERMISSION_DENIED", "Request had insufficient authentication scopes.");
+                return ApiError(refusal, refusal == 401 ? "UNAUTHENTICATED" : "PERMISSION_DENIED", "Request had insufficient authentication scopes.");
             return answer(grant, _accounts[grant.Account].AsObject());
         }
 

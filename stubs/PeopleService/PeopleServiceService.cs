@@ -25,8 +25,8 @@ namespace Google.Apis.PeopleService.v1
 
         public class Scope
         {
-            public static string ContactsReadonly = "https://www.googleapis.com/auth/contacts.readonly";
-            public static string ContactsOtherReadonly = "https://www.googleapis.com/auth/contacts.other.readonly";
+            public const string ContactsReadonly = "https://www.googleapis.com/auth/contacts.readonly";
+            public const string ContactsOtherReadonly = "https://www.googleapis.com/auth/contacts.other.readonly";
         }
 
         public virtual PeopleResource People { get; }
