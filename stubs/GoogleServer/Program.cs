@@ -6,6 +6,7 @@
 // port to STATE_DIR/port.
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -195,8 +196,8 @@ namespace GoogleServer
             }
         }
 
-        static Response Route(string request, System.Collections.Specialized.NameValueCollection query,
-            System.Collections.Specialized.NameValueCollection form, string authorization)
+        static Response Route(string request, NameValueCollection query,
+            NameValueCollection form, string authorization)
         {
             switch (request)
             {
@@ -230,7 +231,7 @@ namespace GoogleServer
         }
 
         /// <summary>The sign-in page: the user agrees at once, as the account that login_hint names.</summary>
-        static Response Authorize(System.Collections.Specialized.NameValueCollection query)
+        static Response Authorize(NameValueCollection query)
         {
             if (query["client_id"] != (string)_data["clientId"])
                 return new Response(400, new JsonObject { ["error"] = "invalid_client", ["error_description"] = "The OAuth client was not found." });
@@ -251,7 +252,7 @@ namespace GoogleServer
             return new Response(302, null, location);
         }
 
-        static Response Token(System.Collections.Specialized.NameValueCollection form)
+        static Response Token(NameValueCollection form)
         {
             if (form["client_id"] != (string)_data["clientId"] || form["client_secret"] != (string)_data["clientSecret"])
                 return OAuthError(401, "invalid_client", "The OAuth client was not found.");
