@@ -165,7 +165,8 @@ namespace GoogleContacts.Tests
 
             // Groups without members (friends) and unlisted ones (starred) are left out; other
             // contacts come last.
-            Assert.Equal(new[] { "people/c1001", "people/c1002", "people/c1003", "contactGroups/family", "contactGroups/work", "otherContacts/c3001" },
+            Assert.Equal(new[] { "people/c1001", "people/c1002", "people/c1003", "contactGroups/family", "contactGroups/work",
+                "otherContacts/c3001", "otherContacts/c3002", "otherContacts/c3003" },
                 items.Select(i => i.ProviderID));
             Assert.All(items, i => Assert.Equal(ContactProvider.GoogleContact, i.Provider));
             var ada = (IContact)items[0];
@@ -176,6 +177,7 @@ namespace GoogleContacts.Tests
             Assert.Equal("https://lh3.googleusercontent.com/contacts/ada", ((Photo)ada.Photo).Url);
             Assert.Equal(new[] { "Family" }, ada.Memberships.Select(g => g.Name));
             Assert.Equal(new[] { "Family", "Work" }, ((IContact)items[1]).Memberships.Select(g => g.Name));
+            Assert.Null(((IContact)items[2]).Birthday); // given only as text
             var family = (IContactGroup)items[3];
             Assert.Equal(new[] { "people/c1001", "people/c1002" }, family.GroupContacts.Select(c => c.ProviderID));
         }

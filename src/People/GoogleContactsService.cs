@@ -39,7 +39,7 @@ namespace GoogleContacts.People
                     // below.
                     contactsRequest.PersonFields = "names,emailAddresses,birthdays,photos,memberships,phoneNumbers,genders";
                     contactsRequest.PageToken = nextPageToken;
-                    var connectionsResponse = await contactsRequest.ExecuteAsync();
+                    var connectionsResponse = await contactsRequest.ExecuteAsync(ct);
                     var connections = connectionsResponse.Connections;
                     if (connections != null)
                     {
@@ -59,7 +59,7 @@ namespace GoogleContacts.People
                 do {
                     var addressBookReq = peopleService.ContactGroups.List();
                     addressBookReq.PageToken = nextPageToken;
-                    var groupsResponse = await addressBookReq.ExecuteAsync();
+                    var groupsResponse = await addressBookReq.ExecuteAsync(ct);
                     if (groupsResponse.ContactGroups != null)
                     {
                         foreach(var gg in groupsResponse.ContactGroups)
@@ -91,17 +91,23 @@ namespace GoogleContacts.People
                     }
                 }
 
-                var otherReq = peopleService.OtherContacts.List();
-                // Other contacts carry no memberships, so they are never bound to groups.
-                otherReq.ReadMask = "emailAddresses,names,photos,phoneNumbers";
-                var otherResponse = await otherReq.ExecuteAsync();
                 IEnumerable<GoogleContact> otherContacts = null;
-                if (otherResponse.OtherContacts != null)
-                {
-                    // Select is lazy: GoogleContact objects are built when the result is
-                    // enumerated, and built again on each enumeration.
-                    otherContacts = otherResponse.OtherContacts.Select(gp => { return new GoogleContact(gp); });
-                }
+                nextPageToken = null;
+                do {
+                    var otherReq = peopleService.OtherContacts.List();
+                    // Other contacts carry no memberships, so they are never bound to groups.
+                    otherReq.ReadMask = "emailAddresses,names,photos,phoneNumbers";
+                    otherReq.PageToken = nextPageToken;
+                    var otherResponse = await otherReq.ExecuteAsync(ct);
+                    if (otherResponse.OtherContacts != null)
+                    {
+                        // Select is lazy: GoogleContact objects are built when the result is
+                        // enumerated, and built again on each enumeration.
+                        otherContacts = (otherContacts ?? Enumerable.Empty<GoogleContact>())
+                            .Concat(otherResponse.OtherContacts.Select(gp => { return new GoogleContact(gp); }));
+                    }
+                    nextPageToken = otherResponse.NextPageToken;
+                } while (!string.IsNullOrEmpty(nextPageToken));
 
                 // The order is contacts, then used groups, then other contacts. An empty
                 // other-contacts response adds nothing.

@@ -31,28 +31,42 @@ namespace GoogleContacts.People
             }))
             {
                 IEnumerable<GoogleContact> contacts = null;
-                var pneRequest = peopleService.People.Connections.List("people/me");
-                // Only names and e-mail addresses are asked for, so Birthday on the results stays
-                // null.
-                pneRequest.PersonFields = "names,emailAddresses";
-                // Connections is null when the user has no contacts.
-                var persons = (await pneRequest.ExecuteAsync()).Connections;
-                if (persons != null)
+                string nextPageToken = null;
+                do
                 {
-                    // Lazy: each GoogleContact is built from the fetched Person only when the
-                    // caller enumerates.
-                    contacts = persons.Select((Person gp) => { return new GoogleContact(gp); });
-                }
+                    var pneRequest = peopleService.People.Connections.List("people/me");
+                    // Only names and e-mail addresses are asked for, so Birthday on the results stays
+                    // null.
+                    pneRequest.PersonFields = "names,emailAddresses";
+                    pneRequest.PageToken = nextPageToken;
+                    var pneResponse = await pneRequest.ExecuteAsync(ct);
+                    // Connections is null when the user has no contacts.
+                    var persons = pneResponse.Connections;
+                    if (persons != null)
+                    {
+                        // Lazy: each GoogleContact is built from the fetched Person only when the
+                        // caller enumerates.
+                        contacts = (contacts ?? Enumerable.Empty<GoogleContact>())
+                            .Concat(persons.Select((Person gp) => { return new GoogleContact(gp); }));
+                    }
+                    nextPageToken = pneResponse.NextPageToken;
+                } while (!string.IsNullOrEmpty(nextPageToken));
 
                 IEnumerable<GoogleContact> otherContacts = null;
-                var requ = peopleService.OtherContacts.List();
-                // The other-contacts list takes ReadMask where connections take PersonFields.
-                requ.ReadMask = "emailAddresses,names";
-                var rq = await requ.ExecuteAsync();
-                if (rq.OtherContacts != null)
+                do
                 {
-                    otherContacts = rq.OtherContacts.Select((Person gp) => { return new GoogleContact(gp); });
-                }
+                    var requ = peopleService.OtherContacts.List();
+                    // The other-contacts list takes ReadMask where connections take PersonFields.
+                    requ.ReadMask = "emailAddresses,names";
+                    requ.PageToken = nextPageToken;
+                    var rq = await requ.ExecuteAsync(ct);
+                    if (rq.OtherContacts != null)
+                    {
+                        otherContacts = (otherContacts ?? Enumerable.Empty<GoogleContact>())
+                            .Concat(rq.OtherContacts.Select((Person gp) => { return new GoogleContact(gp); }));
+                    }
+                    nextPageToken = rq.NextPageToken;
+                } while (!string.IsNullOrEmpty(nextPageToken));
                 // Contacts first, then other contacts; either may be empty, and nothing removes a
                 // person found in both.
                 return (contacts ?? Enumerable.Empty<GoogleContact>())

@@ -136,6 +136,9 @@ namespace Google.Apis.PeopleService.v1
             [RequestParameter("readMask", RequestParameterType.Query)]
             public virtual string ReadMask { get; set; }
 
+            [RequestParameter("pageToken", RequestParameterType.Query)]
+            public virtual string PageToken { get; set; }
+
             public override string MethodName => "list";
             public override string RestPath => "v1/otherContacts";
 
@@ -143,6 +146,7 @@ namespace Google.Apis.PeopleService.v1
             {
                 base.InitParameters();
                 AddQueryParameter("readMask");
+                AddQueryParameter("pageToken");
             }
         }
     }

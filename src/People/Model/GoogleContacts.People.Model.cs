@@ -66,8 +66,9 @@ namespace GoogleContacts.People.Model
                     return null;
                 }
                 // The earliest birthday wins. Missing parts are filled in: no year gives 1604 and
-                // no month or day gives 1, so March 14 with no year becomes 1604-03-14.
-                var min = _person.Birthdays.Min(bd => new DateTime(bd.Date.Year.GetValueOrDefault(1604), bd.Date.Month.GetValueOrDefault(1), bd.Date.Day.GetValueOrDefault(1)));
+                // no month or day gives 1, so March 14 with no year becomes 1604-03-14. Entries
+                // given only as text have no date and are skipped; with none left it is null.
+                var min = _person.Birthdays.Where(bd => bd.Date != null).Min(bd => (DateTime?)new DateTime(bd.Date.Year.GetValueOrDefault(1604), bd.Date.Month.GetValueOrDefault(1), bd.Date.Day.GetValueOrDefault(1)));
                 return min;
             }
         }
@@ -116,8 +117,10 @@ namespace GoogleContacts.People.Model
                 {
                     return Enumerable.Empty<string>();
                 }
-                // One name per membership, in the person's order.
+                // One name per contact group membership, in the person's order; others, such as a
+                // domain membership, name no group.
                 return from pm in _person.Memberships
+                       where pm.ContactGroupMembership != null
                        select pm.ContactGroupMembership.ContactGroupResourceName;
             }
         }
