@@ -53,6 +53,7 @@ namespace GoogleContacts.People
                 } while (!string.IsNullOrEmpty(nextPageToken));
 
                 IEnumerable<GoogleContact> otherContacts = null;
+                nextPageToken = null;
                 do
                 {
                     var requ = peopleService.OtherContacts.List();
