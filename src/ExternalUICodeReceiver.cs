@@ -39,14 +39,14 @@ namespace GoogleContacts
         /// </summary>
         public string RedirectUriFormat { get { return "http://127.0.0.1:{0}"; } }
 
-        private AuthorizationCodeRequestUrl _aUrl;
+        private AuthorizationCodeRequestUrl _requestUrl;
         public Uri GetRequestURL(int port)
         {
-            if( _aUrl == null )
+            if( _requestUrl == null )
                 return null;
 
-            _aUrl.RedirectUri = String.Format(RedirectUriFormat, port);
-            return _aUrl.Build();
+            _requestUrl.RedirectUri = String.Format(RedirectUriFormat, port);
+            return _requestUrl.Build();
         }
 
 
@@ -58,17 +58,17 @@ namespace GoogleContacts
         /// <returns>URI of the response.</returns>
         public async System.Threading.Tasks.Task<AuthorizationCodeResponseUrl> ReceiveCodeAsync(AuthorizationCodeRequestUrl url, CancellationToken taskCancellationToken)
         {
-            _aUrl = url;
+            _requestUrl = url;
             // Builds the Authorization URL.
             var authorizationUrl = url.Build().AbsoluteUri;
 
             // Lets the caller display the authorization URL.
-            string authUrl = null;
+            string responseUrl = null;
             // Any exception from the callback is rethrown as NotSupportedException, with the
             // authorization URL in the message.
             try
             {
-                authUrl = _displayUrlCallback.Invoke(GetRequestURL, RedirectUri);
+                responseUrl = _displayUrlCallback.Invoke(GetRequestURL, RedirectUri);
             }
             catch (Exception ex)
             {
@@ -78,7 +78,7 @@ namespace GoogleContacts
                );
             }
 
-            if (String.IsNullOrEmpty(authUrl))
+            if (String.IsNullOrEmpty(responseUrl))
             {
                 throw new NotSupportedException(
                     "Failed to launch browser with \"" + authorizationUrl + "\" for authorization; platform not supported."
@@ -86,10 +86,10 @@ namespace GoogleContacts
             }
             // A response ending in '#' is URL-decoded before parsing. Any other response is parsed
             // as given.
-            if (authUrl[authUrl.Length - 1] == '#')
-                authUrl = HttpUtility.UrlDecode(authUrl);
+            if (responseUrl[responseUrl.Length - 1] == '#')
+                responseUrl = HttpUtility.UrlDecode(responseUrl);
 
-            return await ParseResponse(authUrl, taskCancellationToken);
+            return await ParseResponse(responseUrl, taskCancellationToken);
 
         }
 

@@ -20,7 +20,7 @@ namespace GoogleContacts
         {
             // "select_account" makes Google show the account chooser even with one account signed
             // in; IncludeGrantedScopes keeps scopes granted earlier.
-            var df = new GoogleAuthorizationCodeFlow.Initializer
+            var initializer = new GoogleAuthorizationCodeFlow.Initializer
             {
                 ClientSecrets = new ClientSecrets { ClientId = AppClientID, ClientSecret = AppClientSecret },                
                 Prompt = "select_account",
@@ -29,7 +29,7 @@ namespace GoogleContacts
 
             // A usable saved token is loaded from _dataStore first; the browser is opened through
             // the receiver only when there is none. GetLoggedInUserEmail needs the e-mail scope.
-            _credential = await GoogleWebAuthorizationBroker.AuthorizeAsync(df, 
+            _credential = await GoogleWebAuthorizationBroker.AuthorizeAsync(initializer, 
                 new string[] {
                     PeopleServiceService.Scope.ContactsOtherReadonly,
                     PeopleServiceService.Scope.ContactsReadonly,

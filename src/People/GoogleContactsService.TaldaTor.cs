@@ -34,14 +34,14 @@ namespace GoogleContacts.People
                 string nextPageToken = null;
                 do
                 {
-                    var pneRequest = peopleService.People.Connections.List("people/me");
+                    var contactsRequest = peopleService.People.Connections.List("people/me");
                     // Only names and e-mail addresses are asked for, so Birthday on the results stays
                     // null.
-                    pneRequest.PersonFields = "names,emailAddresses";
-                    pneRequest.PageToken = nextPageToken;
-                    var pneResponse = await pneRequest.ExecuteAsync(ct);
+                    contactsRequest.PersonFields = "names,emailAddresses";
+                    contactsRequest.PageToken = nextPageToken;
+                    var connectionsResponse = await contactsRequest.ExecuteAsync(ct);
                     // Connections is null when the user has no contacts.
-                    var persons = pneResponse.Connections;
+                    var persons = connectionsResponse.Connections;
                     if (persons != null)
                     {
                         // Lazy: each GoogleContact is built from the fetched Person only when the
@@ -49,24 +49,24 @@ namespace GoogleContacts.People
                         contacts = (contacts ?? Enumerable.Empty<GoogleContact>())
                             .Concat(persons.Select((Person gp) => { return new GoogleContact(gp); }));
                     }
-                    nextPageToken = pneResponse.NextPageToken;
+                    nextPageToken = connectionsResponse.NextPageToken;
                 } while (!string.IsNullOrEmpty(nextPageToken));
 
                 IEnumerable<GoogleContact> otherContacts = null;
                 nextPageToken = null;
                 do
                 {
-                    var requ = peopleService.OtherContacts.List();
+                    var otherReq = peopleService.OtherContacts.List();
                     // The other-contacts list takes ReadMask where connections take PersonFields.
-                    requ.ReadMask = "emailAddresses,names";
-                    requ.PageToken = nextPageToken;
-                    var rq = await requ.ExecuteAsync(ct);
-                    if (rq.OtherContacts != null)
+                    otherReq.ReadMask = "emailAddresses,names";
+                    otherReq.PageToken = nextPageToken;
+                    var otherResponse = await otherReq.ExecuteAsync(ct);
+                    if (otherResponse.OtherContacts != null)
                     {
                         otherContacts = (otherContacts ?? Enumerable.Empty<GoogleContact>())
-                            .Concat(rq.OtherContacts.Select((Person gp) => { return new GoogleContact(gp); }));
+                            .Concat(otherResponse.OtherContacts.Select((Person gp) => { return new GoogleContact(gp); }));
                     }
-                    nextPageToken = rq.NextPageToken;
+                    nextPageToken = otherResponse.NextPageToken;
                 } while (!string.IsNullOrEmpty(nextPageToken));
                 // Contacts first, then other contacts; either may be empty, and nothing removes a
                 // person found in both.
