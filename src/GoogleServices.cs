@@ -111,7 +111,6 @@ namespace GoogleContacts
                         DataStore = _dataStore
                     }))
                 {
-                    new AuthorizationCodeInstalledApp(flow, null);
                     var token = flow.LoadTokenAsync(_apiUserId, CancellationToken.None).Result;
 
                     // Refreshing only when expired. A token that is not expired is used as loaded.

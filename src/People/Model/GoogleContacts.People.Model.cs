@@ -68,8 +68,7 @@ namespace GoogleContacts.People.Model
                 // The earliest birthday wins. Missing parts are filled in: no year gives 1604 and
                 // no month or day gives 1, so March 14 with no year becomes 1604-03-14. Entries
                 // given only as text have no date and are skipped; with none left it is null.
-                var min = _person.Birthdays.Where(bd => bd.Date != null).Min(bd => (DateTime?)new DateTime(bd.Date.Year.GetValueOrDefault(1604), bd.Date.Month.GetValueOrDefault(1), bd.Date.Day.GetValueOrDefault(1)));
-                return min;
+                return _person.Birthdays.Where(bd => bd.Date != null).Min(bd => (DateTime?)new DateTime(bd.Date.Year.GetValueOrDefault(1604), bd.Date.Month.GetValueOrDefault(1), bd.Date.Day.GetValueOrDefault(1)));
             }
         }
 
